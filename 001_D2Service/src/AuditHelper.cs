@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+
+using MySql.Data.MySqlClient;
+using BLSoft;
+
+using static Flow.Common.AuditHelper;
+
+namespace D2_Service
+{
+    /// <summary>
+    /// Static entry point for writing audit rows into sr_audit; all failures are logged, never
+    /// thrown to the caller.
+    /// </summary>
+    public static class AuditHelper
+    {
+        /// <summary>
+        /// Add an audit trail entry to the log.
+        /// </summary>
+        /// <param name="dbConn">A valid connection.</param>
+        /// <param name="aClassIn">AuditClass.[whatever] </param>
+        /// <param name="aTypeIn">AuditType.[whatever]</param>
+        /// <param name="aMessageIn">A message.</param>
+        /// <param name="aRelatedRecordIn">Defaults as zero, non-zero adds the records ID.</param>
+        public static void AddEntry(MySqlConnection dbConn, AuditClass aClassIn, AuditType aTypeIn, string aMessageIn, uint aRelatedRecordIn = 0)
+        {
+            try
+            {
+                // Bold tags become inline styled spans before storage. A null message throws here
+                // and is only logged, so no row is written.
+                string message = aMessageIn.Replace("<b>", "<span style=\"font-weight:bold;\">");
+
+
+
+                message = message.Replace("</b>", "</span>");
+
+
+
+
+                // The user ID is always passed as zero, so only the plain-event form of the INSERT
+                // is reached from this entry point.
+                AddAuditItem(
+                   dbConn,
+                    aClassIn,
+                    aTypeIn,
+                    message,
+                   0,
+                    Convert.ToInt32(aRelatedRecordIn));
+            }
+            catch (Exception e)
+            {
+                ErrorLog.Log("AuditHelper::AddEntry", e);
+            }
+
+
+
+        }
+
+
+        /// <summary>
+        /// Builds the INSERT from optional parts. A record ID is stored only when a user ID is also
+        /// non-zero; a record ID alone is dropped.
+        /// </summary>
+        private static void AddAuditItem(MySqlConnection dbConn, AuditClass classType, AuditType auditType,
+            string auditDefinition, int userID = 0, int recordID = 0)
+        {
+            string sql = "INSERT INTO sr_audit (aud_date, aud_class, aud_type, aud_event";
+            string sqlSuffix = ") VALUES (NOW(), @aud_class, @aud_type, @aud_event";
+
+
+            Dictionary<string, object> paramiDictionary = new Dictionary<string, object>
+            {
+                { "aud_class", classType.ToString() },
+                { "aud_type", auditType.ToString() },
+                { "aud_event", QuickDataHelper.InputCleaner(auditDefinition) }
+            };
+
+
+            // Column list and VALUES list must stay in the same order. For example, user 5 and
+            // record 9 give "aud_user, aud_relatedRecord" matched by "@aud_user, @budSql".
+            if (recordID != 0 && userID != 0)
+            {
+                sql += ", aud_user, aud_relatedRecord" + sqlSuffix +", @aud_user, @budSql); ";
+                paramiDictionary.Add("aud_user", userID);
+                paramiDictionary.Add("budSql", recordID);
+            }
+            else if (userID != 0)
+            {
+                sql += ", aud_user" + sqlSuffix + ", @aud_user); ";
+                paramiDictionary.Add("aud_user", userID);
+            }
+            else
+            {
+                // Neither user nor record: only class, type, event and the NOW() date are written.
+                sql += sqlSuffix + "); ";
+            }
+
+            try
+            {
+
+                // SetDataRecord logs and swallows its own errors, so this catch only sees failures
+                // outside the command itself.
+                QuickDataHelper.SetDataRecord(dbConn, sql, paramiDictionary);
+            }
+            catch (Exception)
+            {
+
+                throw;
+            }
+        }
+
+
+    }
+}

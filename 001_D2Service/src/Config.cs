@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.Xml.Serialization;
+
+namespace D2_Service
+{
+	[XmlRoot("Instance")]
+	internal class InstanceSettings
+	{
+		public string InstanceName { get; set; }
+
+		public InstanceSettings()
+		{
+			InstanceName = string.Empty;
+		}
+
+		public InstanceSettings(InstanceSettings obj)
+		{
+			if(obj != null)
+			{
+				InstanceName = obj.InstanceName;
+			}
+		}
+	}
+
+	[XmlRoot("Instances")]
+	internal class InstanceList : List<InstanceSettings>
+	{
+		public InstanceList() : base() {}
+	}
+}

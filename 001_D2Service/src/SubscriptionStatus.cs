@@ -1,0 +1,12 @@
+using System.ComponentModel;
+
+namespace D2_Service
+{
+	internal enum SubscriptionStatus
+	{
+		[Description("OK")]
+		OK = 0,
+		[Description("Not Found")]
+		NotFound
+	}
+}
