@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using BLSoft;
 
-using static Flow.Common.AuditHelper;
-
 namespace D2_Service
 {
     /// <summary>
@@ -14,6 +12,10 @@ namespace D2_Service
     /// </summary>
     public static class AuditHelper
     {
+        public enum AuditClass { SYSTEM, SERVICE, Process }
+
+        public enum AuditType { DELETED, DELETE, Remove }
+
         /// <summary>
         /// Add an audit trail entry to the log.
         /// </summary>

@@ -115,7 +115,7 @@ namespace D2_Service
                                             ErrorLog.Log(ErrorLogType.DEBUG, $"RecurringItem.Parse - Rule msid='{item.Id}' Type='{recurrenceItem.RecurringType.GetAttributeDescription()} Rule={item.RecurrenceRule.Replace("\r\n", String.Empty)}");
                                         }
                                         // Try to parse the rule for extension
-                                        if (recurrenceItem.Parse(extendDays, previousScheduleDays) && recurrenceItem.RecurringType != RecurringType.Unknown)
+                                        if (recurrenceItem.Parse(extendDays, previousScheduleDays) && recurrenceItem.Frequency != RecurringFrequency.Unknown)
                                         {
                                             // If we changed the rule, we need to update the whole recurring item using the calculated start time
                                             if (!item.RecurrenceRule.Equals(recurrenceItem.RuleString))

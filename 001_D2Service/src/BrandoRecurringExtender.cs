@@ -113,13 +113,13 @@ namespace D2_Service
                     {
                         ErrorLog.Log(ErrorLogType.Verbose, string.Format("BRExtendRecurrence:Extend RecurringType='{0}'", recurringItem.RecurringType.GetAttributeDescription()));
                     }
-                    // Only Daily, Weekly and DayOfMonth rules are extended. Any other recurring
-                    // type falls through and writes nothing.
-                    switch (recurringItem.RecurringType)
+                    // Only Daily, Weekly and Monthly rules are extended. Any other recurring
+                    // frequency falls through and writes nothing.
+                    switch (recurringItem.Frequency)
                     {
-                        case RecurringType.Daily:
-                        case RecurringType.Weekly:
-                        case RecurringType.DayOfMonth:
+                        case RecurringFrequency.Daily:
+                        case RecurringFrequency.Weekly:
+                        case RecurringFrequency.Monthly:
                             if (recurringItem.Rule?.HasOccurrences ?? false)
                             {
                                 var timeNow = DateTime.Now;

@@ -7,7 +7,6 @@ using System.Timers;
 using MySql.Data.MySqlClient;
 
 using BLSoft;
-using D2Remote;
 using D2RemoteControl;
 
 namespace D2_Service
@@ -278,7 +277,7 @@ namespace D2_Service
 				var flowSubscription = flowSubscriptions.Find(x => x.FlowUrl == e.FlowUrl);
 				if (flowSubscription != null)
 				{
-					if(flowSubscription.Status==Waystation.FlowSubscriptionStatus.OK)
+					if(flowSubscription.Status==SubscriptionStatus.RUNNING)
 					{
 						try
 						{

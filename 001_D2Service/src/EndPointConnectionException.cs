@@ -1,10 +1,8 @@
 using System;
 using System.Security.Cryptography;
 using System.ServiceModel;
-using BaseLibrary;
 using System.ServiceModel.Description;
 using System.Security.Cryptography.X509Certificates;
-using Telerik.Web.UI.Widget;
 using System.ServiceProcess;
 
 

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using MineRia;
+using BLSoft;
 using MySql.Data.MySqlClient;
 using RecurringRuleParser;
 
@@ -118,11 +118,11 @@ namespace D2_Service
                         ErrorLog.Log(ErrorLogType.Info, $"EventExtender:Extend RecurringType='{recurringItem.RecurringType.GetAttributeDescription()}'");
                     // Only Weekly, Monthly and Yearly rules are extended. Every other recurring
                     // type writes nothing.
-                    switch (recurringItem.RecurringType)
+                    switch (recurringItem.Frequency)
                     {
-                        case RecurringType.Weekly:
-                        case RecurringType.Monthly:
-                        case RecurringType.Yearly:
+                        case RecurringFrequency.Weekly:
+                        case RecurringFrequency.Monthly:
+                        case RecurringFrequency.Yearly:
                             if (recurringItem.Rule?.HasOccurrences ?? false)
                             {
                                 DateTime timeNow = DateTime.Now;

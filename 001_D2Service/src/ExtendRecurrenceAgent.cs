@@ -206,7 +206,7 @@ namespace D2_Service
                             // A rule that does not parse, or parses to NONE, is skipped
                             // completely: it is neither updated nor extended. The loop then
                             // carries on with the next rule.
-                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.NONE)
+                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.None)
                             {
                                 ErrorLog.Log(ErrorLogType.WARN, $"ExtendProgramSchedule - Unable to Parse Rule");
                                 continue;
@@ -319,7 +319,7 @@ namespace D2_Service
                             if (Globals.Verbose)
                                 ErrorLog.Log(ErrorLogType.DEBUG, $"RecurringItem.Parse - Rule ID='{item.Id}' Type='{rItem.RecurringType.GetAttributeDescription()} Rule={item.RecurrenceRule.Replace("\r\n", String.Empty)}");
 
-                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.NONE)
+                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.None)
                             {
                                 ErrorLog.Log(ErrorLogType.WARN, $"ExtendNamedAssetSchedule - Unable to Parse Rule");
                                 continue;
@@ -418,7 +418,7 @@ namespace D2_Service
                             if (Globals.Verbose)
                                 ErrorLog.Log(ErrorLogType.DEBUG, "ExtendSpotSchedules", $"RecurringItem.Parse - Rule ID='{item.Id}' Type='{rItem.RecurringType.GetAttributeDescription()} Rule={item.RecurrenceRule.Replace("\r\n", String.Empty)}");
 
-                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.NONE)
+                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.None)
                             {
                                 ErrorLog.Log(ErrorLogType.WARN, $"ExtendSpotSchedules - Unable to Parse Rule");
                                 continue;
@@ -517,7 +517,7 @@ namespace D2_Service
                             if (Globals.Verbose)
                                 ErrorLog.Log(ErrorLogType.DEBUG, "ExtendEventSchedules", $"RecurringItem.Parse - Rule ID='{item.Id}' Type='{rItem.RecurringType.GetAttributeDescription()} Rule={item.RecurrenceRule.Replace("\r\n", String.Empty)}");
 
-                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.NONE)
+                            if (!rItem.Parse(daysToExtend, keepPrevScheduleDays) || rItem.RecurringType == RecurringType.None)
                             {
                                 ErrorLog.Log(ErrorLogType.WARN, $"ExtendEventSchedules - Unable to Parse Rule");
                                 continue;

@@ -1,5 +1,5 @@
 using System;
-using MineRia;
+using BLSoft;
 using MySql.Data.MySqlClient;
 
 namespace D2_Service

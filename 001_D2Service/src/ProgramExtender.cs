@@ -81,11 +81,10 @@ namespace D2_Service
                     if (Globals.Verbose)
                         ErrorLog.Log(ErrorLogType.Trace, string.Format("ProgramExtender:Extend RecurringType='{0}'", recurringItem.RecurringType.GetAttributeDescription()));
 
-                    switch (recurringItem.RecurringType)
+                    switch (recurringItem.Frequency)
                     {
-                        case RecurringType.Daily:
-                        case RecurringType.BySelectedDays:
-                        case RecurringType.Weekly:
+                        case RecurringFrequency.Daily:
+                        case RecurringFrequency.Weekly:
                             if (recurringItem.Rule?.HasOccurrences ?? false)
                             {
                                 DateTime timeNow = DateTime.Now;

@@ -30,7 +30,7 @@ namespace D2_Service
                     {
                         // The endpoint address is relative to the base URI, giving
                         // ".../D2Service/D2Remote/D2Service".
-                        this.Host.AddServiceEndpoint(typeof(ID2RemoteControl), new WSHttpBinding(), "D2Service");
+                        this.Host.AddServiceEndpoint(typeof(ID2RemoteControl), new WSHttpBinding(SecurityMode.None), "D2Service");
 
                         ServiceMetadataBehavior metaBehavior = new ServiceMetadataBehavior();
 

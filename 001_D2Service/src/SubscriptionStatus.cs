@@ -7,6 +7,10 @@ namespace D2_Service
 		[Description("OK")]
 		OK = 0,
 		[Description("Not Found")]
-		NotFound
+		NotFound,
+		[Description("Running")]
+		RUNNING,
+		[Description("Connection Pending")]
+		CONNECTION_PENDING
 	}
 }

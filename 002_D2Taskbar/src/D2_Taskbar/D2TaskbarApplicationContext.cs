@@ -7,15 +7,12 @@ namespace D2_Taskbar
     using System.Reflection;
     using System.ServiceProcess;
 
+    using BLSoft;
     using MineRia;
 
     using Telerik.WinControls;
     using Telerik.WinControls.UI;
     using Telerik.WinControls.Themes;
-    using Telerik.WinControls.Styles;
-    using Telerik.WinControls.Layouts;
-    using Telerik.WinControls.Enumerations;
-    using Telerik.WinControls.Elements;
 
     /// <summary>
     /// Tray-only application context: there is no main form, so the message loop lives until

@@ -5,7 +5,7 @@ namespace D2_Taskbar.D2RemoteService {
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.Runtime.Serialization.DataContractAttribute(Name="SubscriptionItem", Namespace="http://schemas.datacontract.org/2004/07/D2TaskbarService")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="SubscriptionItem", Namespace="http://schemas.datacontract.org/2004/07/D2RemoteControl")]
     [System.SerializableAttribute()]
     public partial class SubscriptionItem : object, System.Runtime.Serialization.IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

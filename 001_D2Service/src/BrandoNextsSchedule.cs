@@ -1,0 +1,133 @@
+using MySql.Data.MySqlClient;
+using System;
+
+
+namespace D2_Service
+{
+    /// <summary>
+    /// Next-up entry in next_schedule, keyed by next-up, master schedule and time window.
+    /// </summary>
+    public class BrandoNextsSchedule : BrandoSchedule
+    {
+        public UInt32? NextID { get; set; }
+
+        public int? MsID { get; set; }
+
+        public TimeSpan? TagTime { get; set; }
+
+        public UInt32? ClientID { get; set; }
+
+        public BrandoNextsSchedule()
+        {
+            this.BaseTableName = "next";
+        }
+
+        public BrandoNextsSchedule(BrandoNextsSchedule obj) : base(obj)
+        {
+            if (obj  != null)
+            {
+                this.NextID = obj.NextID;
+                this.MsID = obj.MsID;
+                this.TagTime = obj.TagTime;
+                this.ClientID = obj.ClientID;
+            }
+        }
+
+        /// <summary>
+        /// Copies the resource, the master ID, the tag time and the client from the master schedule
+        /// row.
+        /// </summary>
+        public BrandoNextsSchedule(BrandoMasterSchedule objMaster) : base(objMaster)
+        {
+            this.BaseTableName = "next";
+            if (objMaster != null)
+            {
+                this.NextID = objMaster.ResourceID;
+                this.MsID = objMaster.Id;
+                this.TagTime = objMaster.TagTime;
+                this.ClientID = objMaster.ClientId;
+            }
+        }
+
+ 
+
+        public override BrandoSchedule Clone()
+        {
+            return new BrandoNextsSchedule(this);
+        }
+
+        /// <summary>
+        /// Inserts the row only if an identical one is not already there, then writes a schedule
+        /// tag after commit. A null connection does nothing. Errors roll back and are logged.
+        /// </summary>
+        public override void Write(MySqlConnection connection)
+        {
+            if (connection == null) return;
+            using (var transaction = connection.BeginTransaction())
+            {
+                try
+                {
+                    var id = -1L;
+                    using (MySqlCommand cmd = new MySqlCommand())
+                    {
+                        cmd.CommandType = System.Data.CommandType.Text;
+                        cmd.Connection = connection;
+
+                        bool insert = true;
+                        // The match uses end=@end. When End is null this never matches, so an
+                        // open-ended entry is inserted again on every run.
+                        cmd.CommandText = "SELECT id FROM next_schedule WHERE msid=@msid AND start=@start AND end=@end AND nextID=@nextID";
+                        cmd.Parameters.Clear();
+                        cmd.Parameters.AddWithValue("@msid", MsID);
+                        cmd.Parameters.AddWithValue("@start", Start);
+                        cmd.Parameters.AddWithValue("@end", End);
+                        cmd.Parameters.AddWithValue("@nextID", NextID);
+                        using (MySqlDataReader RDR = cmd.ExecuteReader())
+                        {
+                            if (RDR != null)
+                            {
+                                insert = !RDR.HasRows;
+                            }
+                        }
+                        if (insert)
+                        {
+                            BLSoft.ErrorLog.Log(BLSoft.ErrorLogType.DEBUG,
+                                         string.Format("BrandoNextsSchedule:Write - INSERT INTO next_schedule nextID='{0}' start='{1}' end='{2}' msid='{3}' tagTime='{4}' clientID='{5}'",
+                                                         this.NextID, this.Start, this.End, this.MsID, this.TagTime, this.ClientID));
+                            cmd.CommandText = "INSERT INTO " + "next_schedule" + " (nextID, start, end, msid, tagTime, clientID) VALUES ( @nextID, @start, @end, @msid, @tagTime, @clientID )";
+                            cmd.Parameters.Clear();
+                            cmd.Parameters.AddWithValue("@nextID", NextID);
+                            cmd.Parameters.AddWithValue("@start", Start);
+                            cmd.Parameters.AddWithValue("@end", End);
+                            cmd.Parameters.AddWithValue("@msid", MsID);
+                            cmd.Parameters.AddWithValue("@tagTime", TagTime);
+                            cmd.Parameters.AddWithValue("@clientID", ClientID);
+                            cmd.ExecuteNonQuery();
+                            // If a matching row already exists, id stays -1 and that value is what
+                            // gets passed to the tag write.
+                            id = cmd.LastInsertedId;
+                        }
+                    }
+                    // The tag is written after commit, outside this transaction, so a tag failure
+                    // cannot undo the inserted row.
+                    transaction.Commit();
+                    if (MsID.HasValue)
+                    {
+                        WriteScheduleTag(connection, id, MsID.Value);
+                    }
+                }
+                catch (Exception e)
+                {
+                    // The catch also sees exceptions from the tag write, which comes after Commit;
+                    // rolling back an already committed transaction can throw again from inside
+                    // the catch.
+                    transaction.Rollback();
+                    BLSoft.ErrorLog.Log("BrandoNextsSchedule:Write", e);
+                }
+            }
+        }
+
+
+
+    }
+}
