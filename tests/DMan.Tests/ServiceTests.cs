@@ -28,6 +28,7 @@ namespace DMan.Tests
                 $"[Settings]\r\nPort={Port}\r\n[Database]\r\nUserid={TestEnvironment.DbUser}\r\nPassword={TestEnvironment.DbPassword}\r\n");
             Flow = TestEnvironment.StartHost("FlowServer.exe", FlowPort, TestEnvironment.WritePreferences(TestEnvironment.Preferences("SAS", "ReportPulse,AuditAging")));
             Service.DoStart();
+            ServiceTests.ClearAmbientTransaction();
             StartLog = File.ReadAllText(ErrorLog.CurrentLogFile);
         }
 
@@ -46,9 +47,23 @@ namespace DMan.Tests
         }
     }
 
-    public class ServiceTests : IClassFixture<ServiceFixture>
+    public class ServiceTests : IClassFixture<ServiceFixture>, IDisposable
     {
         private readonly ServiceFixture fixture;
+
+        /// <summary>
+        /// Mono's ServiceHost.Open and WSHttpBinding client calls leave an ambient transaction on the
+        /// calling thread, which the database connections later opened on that thread would join.
+        /// </summary>
+        internal static void ClearAmbientTransaction()
+        {
+            System.Transactions.Transaction.Current = null;
+        }
+
+        public void Dispose()
+        {
+            ClearAmbientTransaction();
+        }
 
         public ServiceTests(ServiceFixture fixture)
         {
