@@ -101,10 +101,10 @@ namespace BLSoft
             }
         }
 
-        /// <summary>Hands today's log file to the desktop's viewer.</summary>
+        /// <summary>Hands today's log file to the desktop's opener (xdg-open).</summary>
         public static void ShowCurrentLog()
         {
-            Process.Start(new ProcessStartInfo(CurrentLogFile) { UseShellExecute = true });
+            Process.Start("xdg-open", "\"" + CurrentLogFile + "\"");
         }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for BLSoft.Utilities: the common data folder and the contact link.
+// Stand-in for BLSoft.Utilities: the common data folder and the contact link, handed to the
+// desktop's opener (xdg-open).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -21,7 +22,7 @@ namespace BLSoft
 
         public static void StartProcessContactUs()
         {
-            Process.Start(new ProcessStartInfo("http://www.harborvale.example/contact") { UseShellExecute = true });
+            Process.Start("xdg-open", "http://www.harborvale.example/contact");
         }
     }
 }

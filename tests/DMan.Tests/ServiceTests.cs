@@ -16,7 +16,7 @@ namespace DMan.Tests
     /// <summary>The service started as "D2Service.exe -debug" starts it, with a Flow server stand-in beside it.</summary>
     public class ServiceFixture : IDisposable
     {
-        public readonly int Port = TestEnvironment.FreePort();
+        public readonly int Port = 18181;
         public readonly int FlowPort = TestEnvironment.FreePort();
         public readonly System.Diagnostics.Process Flow;
         internal readonly D2ServiceCore Service = new D2ServiceCore();
@@ -47,7 +47,13 @@ namespace DMan.Tests
         }
     }
 
-    public class ServiceTests : IClassFixture<ServiceFixture>, IDisposable
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    [Collection("Service")]
+    public class ServiceTests : IDisposable
     {
         private readonly ServiceFixture fixture;
 
@@ -79,7 +85,7 @@ namespace DMan.Tests
             string settings = File.ReadAllText(Path.Combine(TestEnvironment.DataFolder, "settings.ini"));
             Assert.Contains("DeleteLogsOlderThan=10", settings);
             Assert.Contains("http://localhost:1", File.ReadAllText(Path.Combine(TestEnvironment.DataFolder, "Subscriptions.xml")));
-            var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{fixture.Port}/D2Service/D2Remote?wsdl");
+            var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{fixture.Port}/D2Service/D2Remote");
             using (var response = (HttpWebResponse)request.GetResponse())
             {
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -2,6 +2,7 @@ namespace D2_Taskbar
 {
     using System;
     using System.Drawing;
+    using System.Threading.Tasks;
     using System.Windows.Forms;
 
     /// <summary>
@@ -76,9 +77,15 @@ namespace D2_Taskbar
             var client = new D2RemoteService.D2RemoteControlClient();
             try
             {
-                client.Open();
-                T result = call(client);
-                client.Close();
+                // On a pool thread: Mono's WCF client can wait for this window's message loop,
+                // which the call itself blocks.
+                T result = Task.Run(() =>
+                {
+                    client.Open();
+                    T answer = call(client);
+                    client.Close();
+                    return answer;
+                }).GetAwaiter().GetResult();
                 return result;
             }
             catch (Exception ex)
