@@ -79,7 +79,7 @@ namespace DMan.Tests
         private static string LogText() => File.Exists(ErrorLog.CurrentLogFile) ? File.ReadAllText(ErrorLog.CurrentLogFile) : string.Empty;
 
         [Fact]
-        public void StartReadsSettingsSeedsSubscriptionsAndOpensTheRemoteControl()
+        public void StartReadsSettingsSeedsSubscriptionsOpensTheRemoteControlAndStopIsLogged()
         {
             Assert.Contains("DMAN DATA MANAGEMENT SERVICE STARTED", fixture.StartLog);
             string settings = File.ReadAllText(Path.Combine(TestEnvironment.DataFolder, "settings.ini"));
@@ -90,6 +90,8 @@ namespace DMan.Tests
             {
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             }
+            typeof(D2ServiceCore).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(fixture.Service, null);
+            Assert.Contains("DMAN DATA MANAGEMENT SERVICE STOPPED", LogText());
         }
 
         [Fact]
