@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 namespace D2_Service
 {
 	[XmlRoot("Instance")]
-	internal class InstanceSettings
+	public class InstanceSettings
 	{
 		public string InstanceName { get; set; }
 
@@ -23,7 +23,7 @@ namespace D2_Service
 	}
 
 	[XmlRoot("Instances")]
-	internal class InstanceList : List<InstanceSettings>
+	public class InstanceList : List<InstanceSettings>
 	{
 		public InstanceList() : base() {}
 	}

@@ -26,6 +26,7 @@ namespace DMan.Tests
             TestEnvironment.Init();
             File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "settings.ini"),
                 $"[Settings]\r\nPort={Port}\r\n[Database]\r\nUserid={TestEnvironment.DbUser}\r\nPassword={TestEnvironment.DbPassword}\r\n");
+            File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "instances.xml"), "<Instances><Instance><InstanceName>main</InstanceName></Instance></Instances>");
             Flow = TestEnvironment.StartHost("FlowServer.exe", FlowPort, TestEnvironment.WritePreferences(TestEnvironment.Preferences("SAS", "ReportPulse,AuditAging")));
             Service.DoStart();
             ServiceTests.ClearAmbientTransaction();
@@ -84,6 +85,7 @@ namespace DMan.Tests
             Assert.Contains("DMAN DATA MANAGEMENT SERVICE STARTED", fixture.StartLog);
             string settings = File.ReadAllText(Path.Combine(TestEnvironment.DataFolder, "settings.ini"));
             Assert.Contains("DeleteLogsOlderThan=10", settings);
+            Assert.Equal("main", Globals.Instances.Single().InstanceName);
             Assert.Contains("http://localhost:1", File.ReadAllText(Path.Combine(TestEnvironment.DataFolder, "Subscriptions.xml")));
             var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{fixture.Port}/D2Service/D2Remote");
             using (var response = (HttpWebResponse)request.GetResponse())
