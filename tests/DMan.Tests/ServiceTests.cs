@@ -26,7 +26,7 @@ namespace DMan.Tests
             TestEnvironment.Init();
             File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "settings.ini"),
                 $"[Settings]\r\nPort={Port}\r\n[Database]\r\nUserid={TestEnvironment.DbUser}\r\nPassword={TestEnvironment.DbPassword}\r\n");
-            File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "instances.xml"), "<Instances><Instance><InstanceName>main</InstanceName></Instance></Instances>");
+            File.WriteAllText(Path.Combine(TestEnvironment.DataFolder, "instances.xml"), "<Instances><InstanceSettings><InstanceName>main</InstanceName></InstanceSettings></Instances>");
             Flow = TestEnvironment.StartHost("FlowServer.exe", FlowPort, TestEnvironment.WritePreferences(TestEnvironment.Preferences("SAS", "ReportPulse,AuditAging")));
             Service.DoStart();
             ServiceTests.ClearAmbientTransaction();
