@@ -162,7 +162,7 @@ namespace D2_Service
 			ErrorLog.Log(ErrorLogType.D2ServiceSessionLog, "TestDatabase call to remote service control made","Remote Control");
 			var args = new TestDatabaseArgs
 			{
-				FlowUrl = flowUrl,
+				FlowUrl = flowUrl?.Trim().TrimEnd('/'),
 				UserId = databaseUser,
 				Password = databasePassword,
 				Parameters = databaseParameters
@@ -175,7 +175,7 @@ namespace D2_Service
 		{
 			var args = new RunNowArgs
 			{
-				FlowUrl = flowUrl
+				FlowUrl = flowUrl?.Trim().TrimEnd('/')
 			};
 			RunNowEvent?.Invoke(args);
 		}

@@ -122,6 +122,7 @@ namespace DMan.Tests
             var client = fixture.Client();
             client.AddUpdateSubscription(fixture.FlowUrl, TestEnvironment.DbUser, TestEnvironment.DbPassword, null);
             Assert.True(client.TestDatabase(fixture.FlowUrl, TestEnvironment.DbUser, TestEnvironment.DbPassword, "SslMode=None"));
+            Assert.True(client.TestDatabase(fixture.FlowUrl + "/", TestEnvironment.DbUser, TestEnvironment.DbPassword, "SslMode=None"));
             Assert.False(client.TestDatabase(fixture.FlowUrl, TestEnvironment.DbUser, "wrong-password", "SslMode=None"));
             Assert.False(client.TestDatabase("http://unknown.invalid", TestEnvironment.DbUser, TestEnvironment.DbPassword, null));
         }
@@ -132,7 +133,7 @@ namespace DMan.Tests
             var client = fixture.Client();
             client.AddUpdateSubscription(fixture.FlowUrl, TestEnvironment.DbUser, TestEnvironment.DbPassword, null);
             TestEnvironment.Exec("DELETE FROM d2_agent_status");
-            client.RunNow(fixture.FlowUrl);
+            client.RunNow(fixture.FlowUrl + "/");
             Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.Count("SELECT COUNT(*) FROM d2_agent_status") == 2));
             Assert.StartsWith("G ", TestEnvironment.AgentStatus("Audit Log Cleaner"));
         }
