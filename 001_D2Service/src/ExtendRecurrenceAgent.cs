@@ -536,11 +536,13 @@ namespace D2_Service
                                 {
                                     ErrorLog.Log(ErrorLogType.DEBUG, EventSubscription.FlowUrl, $"UPDATE event id='{item.Id}' start='{rItem.StartTime}' end='{endTime}' \r\nOld Rule={item.RecurrenceRule.Replace("\r\n", String.Empty)}\r\nNew Rule={rItem.RuleString.Replace("\r\n", String.Empty)} ");
                                     
-                                    cmd.CommandText = "UPDATE event SET recurrenceRule=@rule, start=@start, end=@end WHERE id=@id";
+                                    cmd.CommandText = "UPDATE event SET recurrenceRule=@rule, start=@start, end=@end, onAirStart=@onAirStart WHERE id=@id";
                                     
                                     cmd.Parameters.Clear();
                                     cmd.Parameters.AddWithValue("@start", rItem.StartTime);
                                     cmd.Parameters.AddWithValue("@end", endTime);
+                                    // onAirStart moves with start, so EventExtender keeps its offset.
+                                    cmd.Parameters.AddWithValue("@onAirStart", item.OnAirStartTime + (rItem.StartTime - item.StartTime) ?? item.OnAirStartTime);
                                     cmd.Parameters.AddWithValue("@rule", rItem.RuleString);
                                     cmd.Parameters.AddWithValue("@id", item.Id);
 

@@ -102,6 +102,10 @@ namespace DMan.Tests
             Assert.Equal(expected.First().AddMinutes(5), (DateTime)TestEnvironment.Scalar("SELECT MIN(onAirStart) FROM event_schedule"));
             Assert.Equal(DateTime.Today.AddDays(-7).AddHours(20), (DateTime)TestEnvironment.Scalar("SELECT start FROM program_schedule_master"));
             Assert.Contains($"DTSTART:{Utc(DateTime.Today.AddDays(-7).AddHours(20))}", (string)TestEnvironment.Scalar("SELECT recurrenceRule FROM event"));
+            Assert.Equal(DateTime.Today.AddDays(-7).AddHours(20).AddMinutes(5), (DateTime)TestEnvironment.Scalar("SELECT onAirStart FROM event"));
+            TestEnvironment.Exec("DELETE FROM event_schedule WHERE start=@p0", expected.Last());
+            new ExtendRecurrenceAgent(TestEnvironment.Subscription(prefs)).RunEvent();
+            Assert.Equal(expected.Last().AddMinutes(5), (DateTime)TestEnvironment.Scalar("SELECT MAX(onAirStart) FROM event_schedule"));
             Assert.Equal("G Extended Recurring Schedules", TestEnvironment.AgentStatus("Recurring Schedule Extender"));
         }
 
