@@ -161,16 +161,17 @@ namespace RecurringRuleParser
                     lastOccurrence < DateTime.Today.AddDays(daysAheadToExtend) &&
                     extend)
                 {
-                    // Cuts the range to end one second before today, so the count below holds only
-                    // past occurrences.
-                    rule.SetEffectiveRange(rule.Range.Start,
-                        DateTime.Today.AddSeconds(-1));
-                    usedOccurrences = rule.Occurrences.Count();
                     // The new start never goes earlier than the current start; a start
                     // keepPrevScheduleDays back keeps the rule's time of day.
-                    rule = GetRuleRange(rule, Utils.Max(rule.Range.Start,
+                    DateTime newStart = Utils.Max(rule.Range.Start,
                         UpdateStartDate(rule.Range.Start,
-                            DateTime.Today.AddDays(-keepPrevScheduleDays))),
+                            DateTime.Today.AddDays(-keepPrevScheduleDays)));
+                    // Cuts the range to end one second before the new start, so the count below
+                    // holds only the occurrences the new range no longer produces.
+                    rule.SetEffectiveRange(rule.Range.Start,
+                        newStart.AddSeconds(-1));
+                    usedOccurrences = rule.Occurrences.Count();
+                    rule = GetRuleRange(rule, newStart,
                             rule.Range.RecursUntil, usedOccurrences);
                 }
 
@@ -416,8 +417,8 @@ namespace RecurringRuleParser
         }
 
         /// <summary>
-        /// Expects DTSTART, DTEND and RRULE lines split by CRLF in that order; a single line gives
-        /// an empty dictionary.
+        /// Expects DTSTART, DTEND and RRULE lines split by CRLF in that order, then an optional
+        /// EXDATE line; a single line gives an empty dictionary.
         /// </summary>
         private Dictionary<string, string> GetRuleElements(string recurrenceRule)
         {
@@ -444,6 +445,16 @@ namespace RecurringRuleParser
                     if (end.Length > 1)
                     {
                         schedRules.Add(end[0], end[1]);
+                    }
+                }
+
+                // Exception Dates, read before Split is reused for the rule's parts below
+                if (Split.Length > 3)
+                {
+                    string[] exceptions = Split[3].Split(':');
+                    if (exceptions.Length > 1)
+                    {
+                        schedRules.Add(exceptions[0], exceptions[1]);
                     }
                 }
 

@@ -51,8 +51,10 @@ namespace DMan.Tests
             Assert.Equal(4, Parsed(Rule(3, "FREQ=WEEKLY;INTERVAL=1;BYDAY=MO,WE")).Length);
             Assert.All(Parsed(Rule(3, "FREQ=MONTHLY;INTERVAL=1;BYMONTHDAY=15"), 62), d => Assert.Equal(15, d.Day));
             DateTime tomorrow = DateTime.Today.AddDays(1).AddHours(20);
-            var withException = Parsed(Rule(0, "FREQ=DAILY;INTERVAL=1", Utc(tomorrow)), 3);
-            Assert.Equal(new[] { 0, 2, 3 }.Select(d => DateTime.Today.AddDays(d).AddHours(20)), withException);
+            var withException = new RecurringItem(Rule(0, "FREQ=DAILY;INTERVAL=1", Utc(tomorrow)));
+            Assert.True(withException.Parse(3, 7));
+            Assert.Equal(new[] { 0, 2, 3 }.Select(d => DateTime.Today.AddDays(d).AddHours(20)), withException.Rule.Occurrences);
+            Assert.Equal(new[] { tomorrow }, withException.ScheduleExceptions);
         }
 
         [Fact]
@@ -63,6 +65,9 @@ namespace DMan.Tests
             Assert.Equal(RecurringType.Count, new RecurringItem(Rule(3, "FREQ=DAILY;COUNT=10;INTERVAL=1")).RecurringType);
             Assert.Empty(Parsed(Rule(100, $"FREQ=DAILY;UNTIL={Utc(DateTime.Today.AddDays(-50))};INTERVAL=1")));
             Assert.Equal(4, Parsed(Rule(10, $"FREQ=DAILY;UNTIL={Utc(DateTime.Today.AddDays(3).AddHours(21))};INTERVAL=1")).Length);
+            // COUNT=45 from 10 days ago, cut by UNTIL at day 30: moving the start to 7 days ago spends
+            // only the 3 occurrences before it, so days 0 to 30 all stay.
+            Assert.Equal(31, Parsed(Rule(10, $"FREQ=DAILY;COUNT=45;UNTIL={Utc(DateTime.Today.AddDays(30).AddHours(21))};INTERVAL=1"), 60).Length);
         }
 
         [Fact]
