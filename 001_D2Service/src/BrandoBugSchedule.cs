@@ -69,6 +69,7 @@ namespace D2_Service
             if (connection == null) return;
             using (var transaction = connection.BeginTransaction())
             {
+                bool committed = false;
                 try
                 {
                     var id = -1L;
@@ -78,9 +79,9 @@ namespace D2_Service
                         cmd.Connection = connection;
 
                         bool insert = true;
-                        // The match uses end=@end. When End is null this never matches, so an
-                        // open-ended entry is inserted again on every run.
-                        cmd.CommandText = "SELECT id FROM bug_schedule WHERE msid=@msid AND start=@start AND end=@end AND bugID=@bugID";
+                        // end<=>@end is MySQL's null-safe equality, so an open-ended entry (End
+                        // null) matches its stored row and is not inserted again.
+                        cmd.CommandText = "SELECT id FROM bug_schedule WHERE msid=@msid AND start=@start AND end<=>@end AND bugID=@bugID";
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@msid", MsID);
                         cmd.Parameters.AddWithValue("@start", Start);
@@ -118,6 +119,7 @@ namespace D2_Service
                     // The tag is written after commit, outside this transaction, so a tag failure
                     // cannot undo the inserted row.
                     transaction.Commit();
+                    committed = true;
                     if (MsID.HasValue)
                     {
                         WriteScheduleTag(connection, id, MsID.Value);
@@ -126,9 +128,8 @@ namespace D2_Service
                 catch (Exception e)
                 {
                     // The catch also sees exceptions from the tag write, which comes after Commit;
-                    // rolling back an already committed transaction can throw again from inside
-                    // the catch.
-                    transaction.Rollback();
+                    // a committed transaction is not rolled back, so that error is logged too.
+                    if (!committed) transaction.Rollback();
                     BLSoft.ErrorLog.Log("BrandoBugSchedule:Write", e);
                 }
             }  

@@ -72,6 +72,7 @@ namespace D2_Service
             if (connection == null) return;
             using (var transaction = connection.BeginTransaction())
             {
+                bool committed = false;
                 try
                 {
                     var id = -1L;
@@ -122,6 +123,7 @@ namespace D2_Service
                     // The tag is written after commit, outside this transaction, so a tag failure
                     // cannot undo the inserted row.
                     transaction.Commit();
+                    committed = true;
                     if (MsID.HasValue)
                     {
                         WriteScheduleTag(connection, id, MsID.Value);
@@ -130,9 +132,8 @@ namespace D2_Service
                 catch (Exception e)
                 {
                     // The catch also sees exceptions from the tag write, which comes after Commit;
-                    // rolling back an already committed transaction can throw again from inside
-                    // the catch.
-                    transaction.Rollback();
+                    // a committed transaction is not rolled back, so that error is logged too.
+                    if (!committed) transaction.Rollback();
                     ErrorLog.Log(ErrorLogType.ERROR, string.Format("BrandoLower3rdSchedule:Write - Error: {0}", e.Message));
                 }
             }

@@ -113,8 +113,9 @@ namespace D2_Service
                         bool rowDoesntExist = true;
 
                         // A row counts as already written only when msid, channel, start, end and
-                        // program all match, so the same occurrence is stored once.
-                        sqlCommand.CommandText = "SELECT id FROM program_schedule WHERE msid=@msid AND channelid=@channelid AND start=@start AND end=@end AND programID=@programID";
+                        // program all match, so the same occurrence is stored once. end<=>@end is
+                        // null-safe, so an open-ended occurrence matches its stored row too.
+                        sqlCommand.CommandText = "SELECT id FROM program_schedule WHERE msid=@msid AND channelid=@channelid AND start=@start AND end<=>@end AND programID=@programID";
                         sqlCommand.Parameters.Clear();
                         sqlCommand.Parameters.AddWithValue("@msid", MsID);
                         sqlCommand.Parameters.AddWithValue("@channelid", ChannelID);

@@ -74,7 +74,7 @@ namespace D2_Service
                 
                 // The latest start is looked up per master and named asset, which together mark
                 // how far this schedule already reaches.
-                sqlCommand.CommandText = "SELECT start FROM named_asset_schedule WHERE msid=@msID AND namedAssetID=@namedAssetID ORDER BY start DESC LIMIT 1";
+                sqlCommand.CommandText = "SELECT start FROM named_asset_schedule WHERE msid=@msID AND namedAssetID<=>@namedAssetID ORDER BY start DESC LIMIT 1";
                 sqlCommand.Parameters.Clear();
                 sqlCommand.Parameters.AddWithValue("@msID", masterScheduleItem.Id);
                 sqlCommand.Parameters.AddWithValue("@namedAssetID", masterScheduleItem.NamedAssetID);

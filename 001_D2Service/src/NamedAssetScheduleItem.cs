@@ -100,8 +100,9 @@ namespace D2_Service
                     bool rowDoesntExist = true;
 
                     // A row counts as stored when master, channel, start and named asset all
-                    // match. End and reconKey are not compared.
-                    sqlCommand.CommandText = "SELECT id FROM named_asset_schedule WHERE msid=@msid AND channelid=@channelid AND start=@start AND namedAssetID=@namedAssetID";
+                    // match, null-safe (<=>) where the master may leave one out. End and reconKey
+                    // are not compared.
+                    sqlCommand.CommandText = "SELECT id FROM named_asset_schedule WHERE msid=@msid AND channelid<=>@channelid AND start=@start AND namedAssetID<=>@namedAssetID";
                     sqlCommand.Parameters.Clear();
                     sqlCommand.Parameters.AddWithValue("@msid", MsID);
                     sqlCommand.Parameters.AddWithValue("@channelid", ChannelID);

@@ -44,7 +44,7 @@ namespace D2_Service
                 cmd.Connection = dbConn;
                 if (Globals.Verbose)
                     ErrorLog.Log(ErrorLogType.Trace, string.Format("ProgramExtender:NeedsExtending - SELECT start FROM program_schedule WHERE msid={0} AND programID={1} ORDER BY start DESC LIMIT 1", masterScheduleItem.Id, masterScheduleItem.ProgramID));
-                cmd.CommandText = "SELECT start FROM program_schedule WHERE msid=@msID AND programID=@programID ORDER BY start DESC LIMIT 1";
+                cmd.CommandText = "SELECT start FROM program_schedule WHERE msid=@msID AND programID<=>@programID ORDER BY start DESC LIMIT 1";
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@msID", masterScheduleItem.Id);
                 cmd.Parameters.AddWithValue("@programID", masterScheduleItem.ProgramID);

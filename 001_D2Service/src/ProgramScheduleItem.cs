@@ -65,7 +65,9 @@ namespace D2_Service
                     cmd.CommandType = System.Data.CommandType.Text;
                     cmd.Connection = connection;
                     bool noItem = true;
-                    cmd.CommandText = "SELECT id FROM program_schedule WHERE msid=@msid AND channelid=@channelid AND start=@start AND end=@end AND programID=@programID";
+                    // <=> is MySQL's null-safe equality: a master without a channel, end or program
+                    // matches the row it wrote before instead of writing it again.
+                    cmd.CommandText = "SELECT id FROM program_schedule WHERE msid=@msid AND channelid<=>@channelid AND start=@start AND end<=>@end AND programID<=>@programID";
                     cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@msid", MsID);
                     cmd.Parameters.AddWithValue("@channelid", ChannelID);

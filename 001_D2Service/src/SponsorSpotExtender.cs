@@ -44,7 +44,7 @@ namespace D2_Service
                 cmd.Connection = dbConn;
                 if (Globals.Verbose)
                     ErrorLog.Log(ErrorLogType.Trace, string.Format("SponsorSpotExtender:NeedsExtending - SELECT start FROM sponsor_spot_schedule WHERE msid={0} AND spotID={1} AND sponsorID={2} ORDER BY start DESC LIMIT 1", masterScheduleItem.Id, masterScheduleItem.SpotID, masterScheduleItem.SponsorID));
-                cmd.CommandText = "SELECT start FROM sponsor_spot_schedule WHERE msid=@msID AND spotID=@spotID AND sponsorID=@sponsorID ORDER BY start DESC LIMIT 1";
+                cmd.CommandText = "SELECT start FROM sponsor_spot_schedule WHERE msid=@msID AND spotID<=>@spotID AND sponsorID<=>@sponsorID ORDER BY start DESC LIMIT 1";
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("@msID", masterScheduleItem.Id);
                 cmd.Parameters.AddWithValue("@spotID", masterScheduleItem.SpotID);

@@ -53,7 +53,9 @@ namespace D2_Service
                     cmd.CommandType = System.Data.CommandType.Text;
                     cmd.Connection = connection;
                     bool noItem = true;
-                    cmd.CommandText = "SELECT id FROM sponsor_spot_schedule WHERE msid=@msID AND start=@start AND spotID=@spotID AND sponsorID=@sponsorID";
+                    // <=> is MySQL's null-safe equality, so a master without a spot or sponsor
+                    // matches the row it wrote before.
+                    cmd.CommandText = "SELECT id FROM sponsor_spot_schedule WHERE msid=@msID AND start=@start AND spotID<=>@spotID AND sponsorID<=>@sponsorID";
                     cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@msID", MsID);
                     cmd.Parameters.AddWithValue("@spotID", SpotID);

@@ -85,9 +85,9 @@ namespace DMan.Tests
                 TestEnvironment.Exec($"DELETE FROM {table}");
             string daily = Rule(10, "FREQ=DAILY;INTERVAL=1"), weekly = Rule(10, "FREQ=WEEKLY;INTERVAL=1;BYDAY=SU,MO,TU,WE,TH,FR,SA");
             DateTime start = DateTime.Today.AddDays(-10).AddHours(20);
-            TestEnvironment.Exec("INSERT INTO program_schedule_master (channelID, programID, start, end, isLive, recurrenceRule) VALUES (1, 2, @p0, @p1, 0, @p2)", start, start.AddHours(1), daily);
-            TestEnvironment.Exec("INSERT INTO named_asset_schedule_master (channelID, namedAssetID, start, end, recurrenceRule) VALUES (1, 3, @p0, @p1, @p2)", start, start.AddHours(1), weekly);
-            TestEnvironment.Exec("INSERT INTO sponsor_spot_schedule_master (spotID, sponsorID, start, end, recurrenceRule) VALUES (4, 5, @p0, @p1, @p2)", start, start.AddHours(1), daily);
+            TestEnvironment.Exec("INSERT INTO program_schedule_master (channelID, programID, start, end, isLive, recurrenceRule) VALUES (NULL, 2, @p0, @p1, 0, @p2)", start, start.AddHours(1), daily);
+            TestEnvironment.Exec("INSERT INTO named_asset_schedule_master (channelID, namedAssetID, start, end, recurrenceRule) VALUES (NULL, 3, @p0, @p1, @p2)", start, start.AddHours(1), weekly);
+            TestEnvironment.Exec("INSERT INTO sponsor_spot_schedule_master (spotID, sponsorID, start, end, recurrenceRule) VALUES (4, NULL, @p0, @p1, @p2)", start, start.AddHours(1), daily);
             TestEnvironment.Exec("INSERT INTO event (start, end, onAirStart, recurrenceRule) VALUES (@p0, @p1, @p2, @p3)", start, start.AddHours(1), start.AddMinutes(5), weekly);
             var prefs = TestEnvironment.Preferences("SAS", "ScheduleExtending");
             prefs["ExtendRecurrenceDays"] = "3";
@@ -108,9 +108,12 @@ namespace DMan.Tests
             Assert.Equal(DateTime.Today.AddDays(-7).AddHours(20), (DateTime)TestEnvironment.Scalar("SELECT start FROM program_schedule_master"));
             Assert.Contains($"DTSTART:{Utc(DateTime.Today.AddDays(-7).AddHours(20))}", (string)TestEnvironment.Scalar("SELECT recurrenceRule FROM event"));
             Assert.Equal(DateTime.Today.AddDays(-7).AddHours(20).AddMinutes(5), (DateTime)TestEnvironment.Scalar("SELECT onAirStart FROM event"));
-            TestEnvironment.Exec("DELETE FROM event_schedule WHERE start=@p0", expected.Last());
+            foreach (string table in new[] { "event_schedule", "named_asset_schedule", "sponsor_spot_schedule" })
+                TestEnvironment.Exec($"DELETE FROM {table} WHERE start=@p0", expected.Last());
+            TestEnvironment.Exec("UPDATE program_schedule_master, program_schedule SET program_schedule_master.end=NULL, program_schedule.end=NULL");
             new ExtendRecurrenceAgent(TestEnvironment.Subscription(prefs)).RunEvent();
             Assert.Equal(expected.Last().AddMinutes(5), (DateTime)TestEnvironment.Scalar("SELECT MAX(onAirStart) FROM event_schedule"));
+            Assert.Equal(new long[] { 4, 4, 4 }, new[] { "program_schedule", "named_asset_schedule", "sponsor_spot_schedule" }.Select(t => TestEnvironment.Count($"SELECT COUNT(*) FROM {t}")));
             Assert.Equal("G Extended Recurring Schedules", TestEnvironment.AgentStatus("Recurring Schedule Extender"));
         }
 
@@ -124,8 +127,8 @@ namespace DMan.Tests
             DateTime start = DateTime.Today.AddDays(-10).AddHours(20);
             foreach (int type in new[] { 1, 2, 3, 4, 7, 8 })
             {
-                TestEnvironment.Exec("INSERT INTO master_schedule (id, resourceID, resourceTypeID, resourceChannel, recurrenceRule, startTime, endTime, isLive) VALUES (@p0, 6, @p0, 1, @p1, @p2, @p3, 0)",
-                    type, daily, start, start.AddHours(1));
+                TestEnvironment.Exec("INSERT INTO master_schedule (id, resourceID, resourceTypeID, resourceChannel, recurrenceRule, startTime, endTime, isLive) VALUES (@p0, 6, @p0, 1, @p1, @p2, NULL, 0)",
+                    type, daily, start);
             }
             TestEnvironment.Exec("INSERT INTO bug_tag (ID, `key`, `type`) VALUES (11, 'colour', 'text')");
             TestEnvironment.Exec("INSERT INTO master_schedule_tag (scheduleID, tagID, `value`) VALUES (1, 11, 'red'), (7, 11, 'blue')");
@@ -136,6 +139,10 @@ namespace DMan.Tests
             {
                 new BRExtendRecurrence(TestEnvironment.Subscription(prefs)).RunEvent();
             }
+            // The open-ended masters are extended again once their newest row is today's.
+            foreach (string table in new[] { "bug_schedule", "program_schedule", "next_schedule", "bumper_schedule", "lower3rd_schedule" })
+                TestEnvironment.Exec($"DELETE FROM {table} WHERE start >= CURDATE() + INTERVAL 1 DAY");
+            new BRExtendRecurrence(TestEnvironment.Subscription(prefs)).RunEvent();
 
             foreach (string table in new[] { "bug_schedule", "program_schedule", "next_schedule", "bumper_schedule" })
             {
