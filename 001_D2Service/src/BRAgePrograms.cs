@@ -48,16 +48,16 @@ namespace D2_Service
         {
             try
             {
-                // Each entry pairs a resource table with its schedule table. Table is also the
-                // prefix of the foreign key column in the schedule table, for example programID in
-                // program_schedule.
+                // Each entry pairs a resource table with its schedule table and the master_schedule
+                // resource types that point at it. Table is also the prefix of the foreign key column
+                // in the schedule table, for example programID in program_schedule.
                 List<TableInfo> tables = new List<TableInfo>()
                 {
-                    new TableInfo{ Name="bug", Table="bug", ScheduleTable="bug_schedule"},
-                    new TableInfo{ Name="bumper", Table="bumper", ScheduleTable="bumper_schedule"},
-                    new TableInfo{ Name="lower 3rd", Table="lower3rd", ScheduleTable="lower3rd_schedule"},
-                    new TableInfo{ Name="next up", Table="next", ScheduleTable="next_schedule"},
-                    new TableInfo{ Name="program", Table="program", ScheduleTable="program_schedule"},
+                    new TableInfo{ Name="bug", Table="bug", ScheduleTable="bug_schedule", ResourceTypes = new[] { BrandoResourceType.Bugs }},
+                    new TableInfo{ Name="bumper", Table="bumper", ScheduleTable="bumper_schedule", ResourceTypes = new[] { BrandoResourceType.Bumpers }},
+                    new TableInfo{ Name="lower 3rd", Table="lower3rd", ScheduleTable="lower3rd_schedule", ResourceTypes = new[] { BrandoResourceType.Lower3rds, BrandoResourceType.Lower3rdTails }},
+                    new TableInfo{ Name="next up", Table="next", ScheduleTable="next_schedule", ResourceTypes = new[] { BrandoResourceType.Nexts }},
+                    new TableInfo{ Name="program", Table="program", ScheduleTable="program_schedule", ResourceTypes = new[] { BrandoResourceType.Programs }},
                 };
 
                 int deletedProgramsCount = 0;
@@ -150,10 +150,11 @@ namespace D2_Service
 
                                             if (programNeedsToDelete)
                                             {
-                                                //Delete master schedule entries
-                                                cmd.CommandText = string.Format("DELETE FROM master_schedule WHERE resourceID = @resourceID");
+                                                //Delete master schedule entries of this resource kind
+                                                cmd.CommandText = string.Format("DELETE FROM master_schedule WHERE resourceID = @resourceID AND FIND_IN_SET(resourceTypeID, @resourceTypes)");
                                                 cmd.Parameters.Clear();
                                                 cmd.Parameters.AddWithValue("@resourceID", unavailableProgram);
+                                                cmd.Parameters.AddWithValue("@resourceTypes", string.Join(",", x.ResourceTypes.Cast<int>()));
                                                 cmd.ExecuteNonQuery();
 
                                                 //Delete program
@@ -278,6 +279,7 @@ namespace D2_Service
             public string Table { get; set; }
             public string ScheduleTable { get; set; }
             public string Name { get; set; }
+            public BrandoResourceType[] ResourceTypes { get; set; }
         }
     }
 }

@@ -92,15 +92,15 @@ namespace DMan.Tests
             TestEnvironment.Exec("UPDATE bug_schedule SET bugID=2");
             Seed("master_schedule", "startTime", "-2 MONTH", "-2 MONTH", "-1 DAY");
             TestEnvironment.Exec("UPDATE master_schedule SET recurrenceRule='rule', resourceID=9 WHERE id=(SELECT MIN(id) FROM (SELECT id FROM master_schedule) m)");
-            TestEnvironment.Exec("INSERT INTO master_schedule (resourceID, startTime) VALUES (1, NOW())");
+            TestEnvironment.Exec("INSERT INTO master_schedule (resourceID, resourceTypeID, startTime) VALUES (1, 1, NOW()), (1, 4, NOW())");
             Seed("snipe_named", "expiry", "-1 DAY", "1 DAY");
 
             new BRAgePrograms(Subscription("VEEPLAY")).RunEvent();
 
             Assert.Equal(1, Rows("bug_schedule"));
             Assert.Equal(new long[] { 0, 1, 1 }, new[] { Rows("bug", "id=1"), Rows("bug", "id=2"), Rows("bug", "id=3") });
-            Assert.Equal(0, Rows("master_schedule", "resourceID=1"));
-            Assert.Equal(2, Rows("master_schedule"));
+            Assert.Equal(0, Rows("master_schedule", "resourceID=1 AND resourceTypeID=1"));
+            Assert.Equal(3, Rows("master_schedule"));
             Assert.Equal(1, Rows("snipe_named"));
             Assert.Equal(1, AuditRows("Process", "Remove", "1 bug_schedule items older than 1 MONTH"));
             Assert.Equal("G Removed 2 programs that are no longer available or scheduled", TestEnvironment.AgentStatus("Expired Program Manager"));
