@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using BLSoft;
 using RMUtility;
@@ -28,6 +29,7 @@ namespace D2_Service
         
 
         private System.Timers.Timer timer = new System.Timers.Timer();
+        private readonly object passLock = new object();
         private List<D2ScheduledEvent> scheduledEvents = new List<D2ScheduledEvent>();
 
         public FlowSubscriptionInstance(string flowUrl, string dbUser, string dbPassword, string dbParameters) : base(flowUrl, dbUser, dbPassword, dbParameters)
@@ -133,6 +135,8 @@ namespace D2_Service
 
         private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            // One pass at a time: a RunNow pass waits for a timer pass (and the other way round).
+            Monitor.Enter(passLock);
             try
             {
                 // The timer stays stopped for the whole pass, so a slow event cannot start a
@@ -194,6 +198,7 @@ namespace D2_Service
             {
                 // Re-arms the timer even when the pass threw, so checking never stops for good.
                 Start();
+                Monitor.Exit(passLock);
             }
         }
 

@@ -7,6 +7,7 @@ using System.ServiceModel;
 using BLSoft;
 using D2_Service;
 using D2RemoteControl;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -136,6 +137,20 @@ namespace DMan.Tests
             client.RunNow(fixture.FlowUrl + "/");
             Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.Count("SELECT COUNT(*) FROM d2_agent_status") == 2));
             Assert.StartsWith("G ", TestEnvironment.AgentStatus("Audit Log Cleaner"));
+
+            // A RunNow while a pass is still busy (its audit cleaner held up) waits for that pass.
+            using (var locker = new MySqlConnection(TestEnvironment.ConnectionString + ";Pooling=false"))
+            {
+                locker.Open();
+                new MySqlCommand("LOCK TABLES sr_audit WRITE", locker).ExecuteNonQuery();
+                TestEnvironment.Exec("DELETE FROM d2_agent_status");
+                client.RunNow(fixture.FlowUrl);
+                Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.Count("SELECT COUNT(*) FROM d2_agent_status") == 1));
+                TestEnvironment.Exec("DELETE FROM d2_agent_status");
+                client.RunNow(fixture.FlowUrl);
+                Assert.False(TestEnvironment.WaitFor(() => TestEnvironment.Count("SELECT COUNT(*) FROM d2_agent_status") > 0, 3));
+            }
+            Assert.True(TestEnvironment.WaitFor(() => TestEnvironment.Count("SELECT COUNT(*) FROM d2_agent_status") == 2));
         }
 
         [Fact]
