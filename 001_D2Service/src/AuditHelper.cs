@@ -39,8 +39,7 @@ namespace D2_Service
 
 
 
-                // The user ID is always passed as zero, so only the plain-event form of the INSERT
-                // is reached from this entry point.
+                // The user ID is always passed as zero; a non-zero record ID is still stored.
                 AddAuditItem(
                    dbConn,
                     aClassIn,
@@ -60,8 +59,8 @@ namespace D2_Service
 
 
         /// <summary>
-        /// Builds the INSERT from optional parts. A record ID is stored only when a user ID is also
-        /// non-zero; a record ID alone is dropped.
+        /// Builds the INSERT from optional parts: the user ID and the record ID are each stored when
+        /// non-zero.
         /// </summary>
         private static void AddAuditItem(MySqlConnection dbConn, AuditClass classType, AuditType auditType,
             string auditDefinition, int userID = 0, int recordID = 0)
@@ -90,6 +89,11 @@ namespace D2_Service
             {
                 sql += ", aud_user" + sqlSuffix + ", @aud_user); ";
                 paramiDictionary.Add("aud_user", userID);
+            }
+            else if (recordID != 0)
+            {
+                sql += ", aud_relatedRecord" + sqlSuffix + ", @budSql); ";
+                paramiDictionary.Add("budSql", recordID);
             }
             else
             {

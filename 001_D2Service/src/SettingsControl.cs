@@ -30,9 +30,9 @@ namespace D2_Service
         {
             var result = false;
             var settings = GetSubscriptions;
-            // Contains is a substring test, so "ab" counts as present when "abc" is already
-            // listed.
-            if (!string.IsNullOrEmpty(settings) && settings.Contains(subscriptionIn))
+            // Present means one whole entry of the comma list; "ab" is not present when only
+            // "abc" is listed.
+            if (!string.IsNullOrEmpty(settings) && Array.IndexOf(settings.Split(','), subscriptionIn) >= 0)
             {
                 result = true;
             }
@@ -62,7 +62,7 @@ namespace D2_Service
         {
             var result = false;
             var settings = GetSubscriptions;
-            if (!string.IsNullOrEmpty(settings) && settings.Contains(subscriptionIn))
+            if (!string.IsNullOrEmpty(settings) && Array.IndexOf(settings.Split(','), subscriptionIn) >= 0)
             {
                 var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 var keys = config.AppSettings.Settings;
