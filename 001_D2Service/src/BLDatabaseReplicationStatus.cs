@@ -2,6 +2,7 @@ using BLSoft;
 using Flow.Common;
 using MySql.Data.MySqlClient;
 using System;
+using System.Linq;
 
 namespace D2_Service
 {
@@ -57,13 +58,15 @@ namespace D2_Service
                             {
                                 // Each column defaults when it is absent or null. A missing
                                 // running flag counts as "No", a null lag counts as 0, and a
-                                // missing text column becomes empty.
-                                string Slave_IO_Running = (rdr.GetOrdinal("Slave_IO_Running") >= 0) ? rdr["Slave_IO_Running"].ToString() : "No";
-                                string Slave_SQL_Running = (rdr.GetOrdinal("Slave_SQL_Running") >= 0) ? rdr["Slave_SQL_Running"].ToString() : "No";
-                                string Slave_IO_State = (rdr.GetOrdinal("Slave_IO_State") >= 0) ? rdr["Slave_IO_State"].ToString() : string.Empty;
-                                string Slave_SQL_State = (rdr.GetOrdinal("Slave_SQL_Running_State") >= 0) ? rdr["Slave_SQL_Running_State"].ToString() : string.Empty;
-                                int Seconds_Behind_Master = (rdr.GetOrdinal("Seconds_Behind_Master") >= 0 && rdr["Seconds_Behind_Master"] != DBNull.Value) ? Convert.ToInt32(rdr["Seconds_Behind_Master"]) : 0;
-                                string Last_Error = (rdr.GetOrdinal("Last_Error") >= 0) ? rdr["Last_Error"].ToString() : string.Empty;
+                                // missing text column becomes empty. GetOrdinal throws for a
+                                // column the server does not report, so the names are checked here.
+                                var columns = Enumerable.Range(0, rdr.FieldCount).Select(rdr.GetName).ToList();
+                                string Slave_IO_Running = (columns.Contains("Slave_IO_Running")) ? rdr["Slave_IO_Running"].ToString() : "No";
+                                string Slave_SQL_Running = (columns.Contains("Slave_SQL_Running")) ? rdr["Slave_SQL_Running"].ToString() : "No";
+                                string Slave_IO_State = (columns.Contains("Slave_IO_State")) ? rdr["Slave_IO_State"].ToString() : string.Empty;
+                                string Slave_SQL_State = (columns.Contains("Slave_SQL_Running_State")) ? rdr["Slave_SQL_Running_State"].ToString() : string.Empty;
+                                int Seconds_Behind_Master = (columns.Contains("Seconds_Behind_Master") && rdr["Seconds_Behind_Master"] != DBNull.Value) ? Convert.ToInt32(rdr["Seconds_Behind_Master"]) : 0;
+                                string Last_Error = (columns.Contains("Last_Error")) ? rdr["Last_Error"].ToString() : string.Empty;
 
                                 // Checks run in order of severity, and only the first match sets
                                 // the message. The IO thread is checked first, then the SQL

@@ -134,6 +134,8 @@ namespace D2_Service
                             catch (Exception ex)
                             {
                                 trans.Rollback();
+                                // The rollback restored every row counted so far.
+                                SchedulesDeleted = 0;
                                 ErrorLog.Log(ErrorLogType.ERROR, EventSubscription.FlowUrl, "ExpiredSchedulesAgent - Error: " + ex.Message);
                             }
                         }

@@ -43,10 +43,10 @@ namespace D2_Service
         // http://stackoverflow.com/questions/3000200/how-to-verify-if-a-database-exist
         public static bool HasTable(MySqlConnection dbConn, string databaseName, string tableName)
         {
-            // COUNT(*) comes back from MySQL as a long, hence the cast. If the query fails, the
-            // helper returns null and this unboxing throws.
-            return (long)GetSingleObjectFromTable(dbConn, "SELECT count(*) as Exist from INFORMATION_SCHEMA.TABLES where TABLE_SCHEMA = @databaseName AND table_name = @tableName ", "Exist",
-                new Dictionary<string, object> { { "databaseName", databaseName }, { "tableName", tableName } }) > 0;
+            // COUNT(*) comes back from MySQL as a long. If the query fails, the helper logs the
+            // error and returns null, which converts to 0: the table is reported missing.
+            return Convert.ToInt64(GetSingleObjectFromTable(dbConn, "SELECT count(*) as Exist from INFORMATION_SCHEMA.TABLES where TABLE_SCHEMA = @databaseName AND table_name = @tableName ", "Exist",
+                new Dictionary<string, object> { { "databaseName", databaseName }, { "tableName", tableName } })) > 0;
         }
 
         public static object GetSingleObjectFromTable(MySqlConnection dbConn, string sqlCmd, string what)

@@ -148,7 +148,7 @@ namespace DMan.Tests
                 TestEnvironment.Exec("RENAME TABLE event_schedule_away TO event_schedule");
             }
             Assert.Equal(1, Rows("program_schedule"));
-            Assert.Equal("G Removed 1 schedule items older than 1 month", TestEnvironment.AgentStatus("Expired Schedule Manager"));
+            Assert.Equal("G Removed 0 schedule items older than 1 month", TestEnvironment.AgentStatus("Expired Schedule Manager"));
         }
 
         [Fact]
