@@ -19,6 +19,7 @@ namespace D2_Service
 		private DateTime LastEndpointRefresh = DateTime.MinValue;
 
 		private Timer logCleanTmr;
+		private RemoteServiceHostCreator remoteService;
 		private const int dayIntervalMs = 86400000;			// 24 hours
 
 		public D2ServiceCore()
@@ -47,7 +48,7 @@ namespace D2_Service
 			try
 			{
 				// start the remote control service with the .binding ...
-				var remoteService = new RemoteServiceHostCreator();
+				remoteService = new RemoteServiceHostCreator();
 				if(remoteService!=null)
 				{
 					remoteService.RemoteControlInstance.SubscriptionAddedEvent += RemoteControlInstance_SubscriptionAddedEvent;
@@ -360,6 +361,8 @@ namespace D2_Service
 		protected override void OnStop()
 		{
 			StopLogCleanupTimer();
+			d2tmr?.Stop();
+			remoteService?.Host?.Abort();
 			ErrorLog.Log("** DMAN DATA MANAGEMENT SERVICE STOPPED **");
 		}
 

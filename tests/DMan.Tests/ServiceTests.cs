@@ -95,6 +95,7 @@ namespace DMan.Tests
             }
             typeof(D2ServiceCore).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(fixture.Service, null);
             Assert.Contains("DMAN DATA MANAGEMENT SERVICE STOPPED", LogText());
+            fixture.Service.DoStart();
         }
 
         [Fact]
