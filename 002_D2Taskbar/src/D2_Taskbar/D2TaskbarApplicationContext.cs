@@ -298,8 +298,9 @@ namespace D2_Taskbar
             {
                 // A failed stop is reported, but the start is still attempted. StartService
                 // returns true straight away if the service is still running, so the restart
-                // message can show even when the stop failed.
-                if (!StopService("BL DMan", 5000))
+                // message is shown only when the stop succeeded.
+                bool stopped = StopService("BL DMan", 5000);
+                if (!stopped)
                 {
                     RadMessageBox.Show("Unable to Stop the BL DMan Service", "Error", MessageBoxButtons.OK);
                 }
@@ -307,7 +308,7 @@ namespace D2_Taskbar
                 {
                     RadMessageBox.Show("Unable to Start the BL DMan Service", "Error", MessageBoxButtons.OK);
                 }
-                else
+                else if (stopped)
                 {
                     RadMessageBox.Show("The DMan Service has been restarted", "DMan", MessageBoxButtons.OK);
                 }
@@ -346,10 +347,11 @@ namespace D2_Taskbar
         private void clearLogMenuItem_Click(object sender, EventArgs e)
         {
             // Any failure here is swallowed, including a service that cannot be reached, so
-            // clearing the log gives no feedback.
+            // clearing the log gives no feedback; the client is then aborted.
+            D2RemoteService.D2RemoteControlClient remoteControlClient = null;
             try
             {
-                D2RemoteService.D2RemoteControlClient remoteControlClient = new D2RemoteService.D2RemoteControlClient();
+                remoteControlClient = new D2RemoteService.D2RemoteControlClient();
                 if (remoteControlClient != null)
                 {
                     // Opens a WCF channel just for this one call and closes it right after.
@@ -360,6 +362,7 @@ namespace D2_Taskbar
             }
             catch
             {
+                remoteControlClient?.Abort();
             }
         }
         #endregion Context Menu
@@ -411,6 +414,7 @@ namespace D2_Taskbar
             {
                 f.StartPosition = FormStartPosition.CenterScreen;
                 f.ShowDialog();
+                f.Dispose();
             }
         }
 
@@ -420,6 +424,7 @@ namespace D2_Taskbar
             if (f != null)
             {
                 f.ShowDialog();
+                f.Dispose();
             }
         }
 
@@ -499,6 +504,7 @@ namespace D2_Taskbar
                 {
                     f.StartPosition = FormStartPosition.CenterScreen;
                     f.ShowDialog();
+                    f.Dispose();
                 }
             }
         }
@@ -573,9 +579,12 @@ namespace D2_Taskbar
             // tick. Start then restarts the full interval from now.
             checkForUpdatesTimer.Stop();
 
+            // The slow service call runs outside the lock, so the UI thread reading the flag
+            // never waits on it.
+            bool isUpToDate = this.GetIsProductUpToDate();
             lock (IsProductUpToDateLock)
             {
-                this.IsProductUpToDate = this.GetIsProductUpToDate();
+                this.IsProductUpToDate = isUpToDate;
             }
             
             checkForUpdatesTimer.Start();
@@ -596,18 +605,18 @@ namespace D2_Taskbar
         /// </summary>
         private void StartCloseContextMenuTimer()
         {
-            // Reused across menu openings. Each call adds another Elapsed handler, so
-            // CloseContextMenu may be posted several times per tick.
+            // Reused across menu openings; the Elapsed handler is added once, when the timer is
+            // created.
             if (closeContextMenuTimer == null)
             {
                 closeContextMenuTimer = new System.Timers.Timer();
+                closeContextMenuTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.closeContextMenuTimer_Elapsed);
             }
 
             if (closeContextMenuTimer != null)
             {
                 // 10 seconds = 10,000 ms.
                 TimeSpan tsTimerInterval = new TimeSpan(0, 0, 0, 10);
-                closeContextMenuTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.closeContextMenuTimer_Elapsed);
                 closeContextMenuTimer.Interval = (int)tsTimerInterval.TotalMilliseconds;
                 closeContextMenuTimer.Start();
             }
@@ -744,6 +753,10 @@ namespace D2_Taskbar
             {
                 ErrorLog.Log("DManTaskbar::StartService", e);
             }
+            finally
+            {
+                service.Dispose();
+            }
             return false;
         }
 
@@ -767,6 +780,10 @@ namespace D2_Taskbar
             catch (Exception e)
             {
                 ErrorLog.Log("DManTaskbar::StopService", e);
+            }
+            finally
+            {
+                service.Dispose();
             }
             return false;
         }
