@@ -11,4 +11,4 @@ mysql -e "CREATE USER IF NOT EXISTS 'Updater'@'localhost' IDENTIFIED BY 'dman';
           CREATE USER IF NOT EXISTS 'Updater'@'127.0.0.1' IDENTIFIED BY 'dman';
           GRANT ALL ON *.* TO 'Updater'@'localhost'; GRANT ALL ON *.* TO 'Updater'@'127.0.0.1';
           CREATE DATABASE IF NOT EXISTS flow;"
-mysql flow < 001_D2Service/schema.sql
+mysql flow < D2Service/schema.sql

@@ -1,5 +1,5 @@
 -- Tables that the DMan agents and helpers read and write, in their plainest working form.
--- Load into the Flow database: mysql flow < 001_D2Service/schema.sql
+-- Load into the Flow database: mysql flow < D2Service/schema.sql
 
 CREATE TABLE IF NOT EXISTS d2_agent_status (agent VARCHAR(100) NOT NULL PRIMARY KEY, status VARCHAR(2) NOT NULL, message TEXT, lastRun DATETIME);
 CREATE TABLE IF NOT EXISTS sr_audit (id INT AUTO_INCREMENT PRIMARY KEY, aud_date DATETIME, aud_class VARCHAR(50), aud_type VARCHAR(50), aud_event TEXT, aud_user INT, aud_relatedRecord INT);
