@@ -51,7 +51,7 @@ namespace D2_Service
                 this.Lower3rdID = objMaster.ResourceID;
                 this.MsID = objMaster.Id;
                 // The flag is true only for the end-of-segment resource type.
-                this.EndOfSegment = objMaster.ResourceTypeID.Value == (int)ScheduleItemType.LOWER3ND_END_OF_SEGMENT;
+                this.EndOfSegment = objMaster.ResourceTypeID.Value == (int)BrandoResourceType.Lower3rdTails;
                 this.ClientID = objMaster.ClientId;
                 this.TagTime = objMaster.TagTime;
             }
