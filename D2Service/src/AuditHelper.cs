@@ -69,7 +69,7 @@ namespace D2_Service
             string sqlSuffix = ") VALUES (NOW(), @aud_class, @aud_type, @aud_event";
 
 
-            Dictionary<string, object> paramiDictionary = new Dictionary<string, object>
+            Dictionary<string, object> parameters = new Dictionary<string, object>
             {
                 { "aud_class", classType.ToString() },
                 { "aud_type", auditType.ToString() },
@@ -78,22 +78,23 @@ namespace D2_Service
 
 
             // Column list and VALUES list must stay in the same order. For example, user 5 and
-            // record 9 give "aud_user, aud_relatedRecord" matched by "@aud_user, @budSql".
+            // record 9 give "aud_user, aud_relatedRecord" matched by
+            // "@aud_user, @aud_relatedRecord".
             if (recordID != 0 && userID != 0)
             {
-                sql += ", aud_user, aud_relatedRecord" + sqlSuffix +", @aud_user, @budSql); ";
-                paramiDictionary.Add("aud_user", userID);
-                paramiDictionary.Add("budSql", recordID);
+                sql += ", aud_user, aud_relatedRecord" + sqlSuffix +", @aud_user, @aud_relatedRecord); ";
+                parameters.Add("aud_user", userID);
+                parameters.Add("aud_relatedRecord", recordID);
             }
             else if (userID != 0)
             {
                 sql += ", aud_user" + sqlSuffix + ", @aud_user); ";
-                paramiDictionary.Add("aud_user", userID);
+                parameters.Add("aud_user", userID);
             }
             else if (recordID != 0)
             {
-                sql += ", aud_relatedRecord" + sqlSuffix + ", @budSql); ";
-                paramiDictionary.Add("budSql", recordID);
+                sql += ", aud_relatedRecord" + sqlSuffix + ", @aud_relatedRecord); ";
+                parameters.Add("aud_relatedRecord", recordID);
             }
             else
             {
@@ -106,7 +107,7 @@ namespace D2_Service
 
                 // SetDataRecord logs and swallows its own errors, so this catch only sees failures
                 // outside the command itself.
-                QuickDataHelper.SetDataRecord(dbConn, sql, paramiDictionary);
+                QuickDataHelper.SetDataRecord(dbConn, sql, parameters);
             }
             catch (Exception)
             {
