@@ -30,7 +30,7 @@ namespace D2_Service
 				{
 					return System.DateTime.Now;
 				}
-				return this.GetTimeOfDayPreference((System.DateTime)this.LastRunTime, "ExtendRecurrenceTimeOfDay", "02:00:00");
+				return this.GetTimeOfDayPreference(this.LastRunTime.Value, "ExtendRecurrenceTimeOfDay", "02:00:00");
 			}
 		}
 
@@ -123,7 +123,7 @@ namespace D2_Service
                                                 DateTime? endtime = null;
                                                 if (item.Duration != null && recurrenceItem.StartTime != null)
                                                 {
-                                                    endtime = ((DateTime)recurrenceItem.StartTime).Add((TimeSpan)item.Duration);
+                                                    endtime = recurrenceItem.StartTime.Value.Add(item.Duration.Value);
                                                 }
 
                                                 using (MySqlTransaction trans = conn.BeginTransaction())

@@ -88,7 +88,7 @@ namespace D2_Service
                 {
                     // Only the dates are compared, so a newest start later today still counts as
                     // needing extension, and a start tomorrow or later does not.
-                    return DateTime.Compare(DateTime.Now.Date, ((DateTime)newestDate).Date) >= 0;
+                    return DateTime.Compare(DateTime.Now.Date, newestDate.Value.Date) >= 0;
                 }
                 else
                     return true;

@@ -26,7 +26,7 @@ namespace D2_Service
 				if (LastRunTime == null)
 					return System.DateTime.Now;
 
-				return GetTimeOfDayPreference((DateTime)LastRunTime, "ElectionCleanTimeOfDay", "02:00:00");
+				return GetTimeOfDayPreference(LastRunTime.Value, "ElectionCleanTimeOfDay", "02:00:00");
 			}
 		}
 

@@ -97,7 +97,7 @@ namespace D2_Service
             // Compares dates only. Example: today is the 1st, daysAheadToExtend is 14 and the last
             // start is on the 10th, so 15th > 10th and this returns true. When the last start is
             // on the 15th, it returns false.
-            return DateTime.Compare(((DateTime)DateTime.Now.Date).AddDays(daysAheadToExtend), dateLastScheduled.Value.Date) > 0;
+            return DateTime.Compare(DateTime.Now.Date.AddDays(daysAheadToExtend), dateLastScheduled.Value.Date) > 0;
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace D2_Service
                                         {
                                             TimeSpan? timeSpan = ScheduleItem.End - ScheduleItem.Start;
                                             if (timeSpan != null)
-                                                item.End = occurrence + ((TimeSpan)timeSpan);
+                                                item.End = occurrence + timeSpan.Value;
                                         }
                                         // Write skips occurrences already stored, so overlapping
                                         // runs do not add duplicates.

@@ -23,7 +23,7 @@ namespace D2_Service
 				if (LastRunTime == null)
 					return DateTime.Now;
 
-				return ((DateTime)LastRunTime).AddHours(1);
+				return LastRunTime.Value.AddHours(1);
 			}
 		}
 

@@ -24,7 +24,7 @@ namespace D2_Service
 				{
 					return System.DateTime.Now;
 				}
-				return ((DateTime)this.LastRunTime).AddHours(1.0);
+				return this.LastRunTime.Value.AddHours(1.0);
 			}
 		}
 

@@ -94,7 +94,7 @@ namespace D2_Service
 
             // Compares dates only. Example: today is the 1st and daysAheadToExtend is 7. A last
             // start on the 8th gives false, and one on the 5th gives true.
-            return DateTime.Compare(((DateTime)DateTime.Now.Date).AddDays(daysAheadToExtend), dateLastScheduled.Value.Date) > 0;
+            return DateTime.Compare(DateTime.Now.Date.AddDays(daysAheadToExtend), dateLastScheduled.Value.Date) > 0;
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace D2_Service
                                         {
                                             TimeSpan? timeSpan = ScheduleItem.End - ScheduleItem.Start;
                                             if (timeSpan != null)
-                                                item.End = occurrence + ((TimeSpan)timeSpan);
+                                                item.End = occurrence + timeSpan.Value;
                                         }
                                         // Write skips occurrences already stored, so running this
                                         // again adds nothing new.

@@ -26,7 +26,7 @@ namespace D2_Service
 				  if (LastRunTime == null)
 					  return DateTime.Now;
 
-				  return ((DateTime)LastRunTime).AddMinutes(1);
+				  return LastRunTime.Value.AddMinutes(1);
 			  }
 		  }
 

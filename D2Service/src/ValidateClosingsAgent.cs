@@ -22,7 +22,7 @@ namespace D2_Service
 				if (LastRunTime == null)
 					return System.DateTime.Now;
 
-				return ((DateTime)LastRunTime).AddMinutes(1);
+				return LastRunTime.Value.AddMinutes(1);
 			}
 		}
 

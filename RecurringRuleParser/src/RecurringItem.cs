@@ -131,7 +131,7 @@ namespace RecurringRuleParser
                     DateTime.Now.Date, DateTime.Now.Date.AddDays(daysAheadToExtend), usedOccurrences))
             {
                 rule = GetRuleRange(rule, 
-                    (DateTime)lastOccurrence, rule.Range.RecursUntil, usedOccurrences);
+                    lastOccurrence.Value, rule.Range.RecursUntil, usedOccurrences);
                 if (rule == null) break;
 
                 lastOccurrence = rule.Occurrences.Count() > 0 ?
