@@ -524,11 +524,8 @@ namespace D2_Taskbar
             
             if (checkForUpdatesTimer != null)
             {
-                // One day: 1 day = 86,400,000 ms, which fits in an int.
-                TimeSpan tsTimerInterval = new TimeSpan(1, 0, 0, 0);
-                
                 checkForUpdatesTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.checkForUpdatesTimer_Elapsed);
-                checkForUpdatesTimer.Interval = (int)tsTimerInterval.TotalMilliseconds;
+                checkForUpdatesTimer.Interval = TimeSpan.FromDays(1).TotalMilliseconds;
                 // Runs the first check now, on the calling UI thread, before the timer is started.
                 // The handler's own Start then begins the daily cycle.
                 checkForUpdatesTimer_Elapsed(null, null);
@@ -615,9 +612,7 @@ namespace D2_Taskbar
 
             if (closeContextMenuTimer != null)
             {
-                // 10 seconds = 10,000 ms.
-                TimeSpan tsTimerInterval = new TimeSpan(0, 0, 0, 10);
-                closeContextMenuTimer.Interval = (int)tsTimerInterval.TotalMilliseconds;
+                closeContextMenuTimer.Interval = TimeSpan.FromSeconds(10).TotalMilliseconds;
                 closeContextMenuTimer.Start();
             }
         }
@@ -666,11 +661,8 @@ namespace D2_Taskbar
             
             if (updateAvailableTimer != null)
             {
-                // One hour: 3,600,000 ms.
-                TimeSpan tsTimerInterval = new TimeSpan(0, 1, 0, 0);
-                
                 updateAvailableTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.updateAvailableTimer_Elapsed);
-                updateAvailableTimer.Interval = (int)tsTimerInterval.TotalMilliseconds;
+                updateAvailableTimer.Interval = TimeSpan.FromHours(1).TotalMilliseconds;
                 // Shows the alert once at startup. This runs after the update check that
                 // InitializeComponent started earlier, so the first alert reflects that result.
                 updateAvailableTimer_Elapsed(null, null);
