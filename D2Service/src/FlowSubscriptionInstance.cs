@@ -273,10 +273,10 @@ namespace D2_Service
                 if (Status == SubscriptionStatus.RUNNING)
                 {
                     var product = this.Product;
-                    foreach (var subscription in SubscriptionOptions)
+                    foreach (var option in SubscriptionOptions)
                     {
                         D2ScheduledEvent e = null;
-                        switch (subscription)
+                        switch (option)
                         {
                             case D2SubscriptionOptions.ReportPulse:
                                 e = new ReportPulse(this);
